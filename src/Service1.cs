@@ -54,12 +54,12 @@ namespace solverio
 
         private IContainer components;
 
-        private static int accid = 1;
-        private static int custid = 2;
-        private static int suppid = 4;
-        private static int empid = 8;
-        private static int productid = 16;
-        private static int transactionid = 32;
+        internal static int accid = 1;
+        internal static int custid = 2;
+        internal static int suppid = 4;
+        internal static int empid = 8;
+        internal static int productid = 16;
+        internal static int transactionid = 32;
 
         static ConcurrentDictionary<string, string>
                     uniquekey_aeskey = new ConcurrentDictionary<string, string>();
@@ -328,6 +328,7 @@ namespace solverio
                 log.Info("Starting thread");
                 // Start the thread to listen for the request
                 Thread update = new Thread(StartHTTPServer);
+                update.IsBackground = true;
                 update.Start();
             }
             catch (Exception e)
@@ -617,6 +618,12 @@ namespace solverio
 			proj.AddColumn(4641);
 			proj.AddColumn(1537); // Transaction Number
 			proj.AddColumn(1538); // Date
+			proj.AddColumn(1534);
+			proj.AddColumn(1546);
+			proj.AddColumn(1548);
+			proj.AddColumn(1565);
+			proj.AddColumn(1567);
+			proj.AddColumn(4947);
 
             ResponseReader reader = request.Dispatch(client);
             if (reader.AllSucceeded)
