@@ -145,7 +145,7 @@ namespace solverio
                     		apitype = int.Parse(apitypestr);
                     	}
                     }
-                    catch {
+                    catch (Exception e) {
                     	string outputjson = "{\"Error\":Invalid URL format}";
                         byte[] outputjsonbytes = System.Text.Encoding.UTF8.GetBytes(outputjson);
                                     resp.ContentType = "text/json";
@@ -153,7 +153,7 @@ namespace solverio
                                     resp.ContentLength64 = outputjsonbytes.Length;
                                     await resp.OutputStream.WriteAsync(outputjsonbytes, 0, outputjsonbytes.Length);
                         resp.Close();
-                        log.Error("{\"Error\":Invalid URL format}");
+                        log.Error("{\"Error\":Invalid URL format}", e);
                     	continue;
                     }
                     
@@ -371,7 +371,7 @@ namespace solverio
                 listener.Prefixes.Add(url);
                 listener.Start();
                 log.Info("Listening for connections on " + url);
-                while (true)
+                while (listener.IsListening)
                 {
                     // Handle requests
                    
@@ -392,6 +392,10 @@ namespace solverio
 
         protected override void OnStop()
         {
+            if (listener != null)
+            {
+                listener.Stop();
+            }
         }
 
 

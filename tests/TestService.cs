@@ -31,6 +31,7 @@ namespace tests
             "</company><company no='1234'><table no='65'><row><column no='1480'>3000</column><column no='1482'>Other</column></row></table></company></companies>";
 
         public static readonly string Url;
+        private static readonly TestService service = new TestService();
 
         static TestService()
         {
@@ -42,7 +43,28 @@ namespace tests
             portno = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             Url = "http://127.0.0.1:" + portno + "/";
-            new TestService().OnStart(new string[0]);
+            service.OnStart(new string[0]);
+        }
+
+        // Stops the service through OnStop, tells whether its port is free then, and starts it again.
+        public static bool StopFreesPort()
+        {
+            service.OnStop();
+            try
+            {
+                TcpListener port = new TcpListener(IPAddress.Any, portno);
+                port.Start();
+                port.Stop();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+            finally
+            {
+                service.OnStart(new string[0]);
+            }
         }
 
         public static string Get(string path)
