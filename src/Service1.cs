@@ -201,7 +201,7 @@ namespace solverio
                     string dateFrm = System.Web.HttpUtility.ParseQueryString(req.Url.Query).Get("datefrm");
                     string dateT = System.Web.HttpUtility.ParseQueryString(req.Url.Query).Get("dateto");
                     int temp;
-                    if (dateFrm== null || dateFrm.ToString().Length != 6 || !int.TryParse(dateFrm, out temp))
+                    if (dateFrm== null || dateFrm.Length != 6 || !int.TryParse(dateFrm, out temp))
                     {
                         string outputjson = "{\"Error\":Invalid datefrom}";
                         byte[] outputjsonbytes = System.Text.Encoding.UTF8.GetBytes(outputjson);
@@ -214,7 +214,7 @@ namespace solverio
                         continue;
                     }
                    dateFrom = dateFrm;
-                    if (dateT == null || dateT.ToString().Length != 6 || !int.TryParse(dateT, out temp))
+                    if (dateT == null || dateT.Length != 6 || !int.TryParse(dateT, out temp))
                     {
                         
                         string outputjson = "{\"Error\":Invalid dateto}";
