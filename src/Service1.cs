@@ -420,21 +420,21 @@ namespace solverio
         public static string DictionaryToJson(Dictionary<string, string> dict)
         {
             var entries = dict.Select(d =>
-                string.Format("\"{0}\": \"{1}\"", d.Key, string.Join(",", d.Value.Replace("\\","\\\\").Replace("\"", "\\\""))));
+                string.Format("\"{0}\": \"{1}\"", d.Key, d.Value.Replace("\\","\\\\").Replace("\"", "\\\"")));
             return "{" + string.Join(",", entries) + "}";
         }
 
         public static string DictionaryToJsonLevel2(Dictionary<string, string> dict)
         {
             var entries = dict.Select(d =>
-                string.Format("\"{0}\": {1}", d.Key, string.Join(",", d.Value)));
+                string.Format("\"{0}\": {1}", d.Key, d.Value));
             return "{" + string.Join(",", entries) + "}";
         }
 
         public static string DictionaryToJsonDepth2(Dictionary<string, Dictionary<string, string>> dict)
         {
             var entries = dict.Select(d =>
-                string.Format("\"{0}\": {1}", d.Key, string.Join(",", DictionaryToJson(d.Value))));
+                string.Format("\"{0}\": {1}", d.Key, DictionaryToJson(d.Value)));
             return "{" + string.Join(",", entries) + "}";
         }
 
